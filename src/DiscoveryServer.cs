@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+
+namespace BxServiceBroker
+{
+  public class DiscoveryServer
+  {
+    protected String myServerName;
+    protected String myEndpointAddress;
+    protected String myEndpointHostname;
+    protected String myServices;
+    protected UdpClient myUdpClient;
+
+    public static List<string> GetLocalAddressesAndNames(int port, bool https)
+    {
+      var myIPAddress = DiscoveryCommon.GetCurrentIPAddress();
+      var currentHostname = Dns.GetHostEntry("LocalHost").HostName;
+      var currentHostnameFQDN = GetLocalhostFQDN();
+      string prefix = https ? "https://" : "http://";
+
+      var addresses = new List<string>();
+      if (currentHostnameFQDN != currentHostname)
+        addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentHostname, port.ToString()));
+      addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentHostnameFQDN, port.ToString()));
+      addresses.Add(String.Format("{0}{1}:{2}/", prefix, myIPAddress.ToString(), port.ToString()));
+
+      return addresses;
+    }
+
+    public DiscoveryServer(String servername, int port, bool https)
+    {
+      var myIPAddress = DiscoveryCommon.GetCurrentIPAddress();
+      myEndpointAddress = myIPAddress.ToString();
+      myServerName = servername;
+      var currentHostname = Dns.GetHostEntry("LocalHost").HostName;
+      var currentHostnameFQDN = GetLocalhostFQDN();
+      string prefix = https ? "https://" : "http://";
+
+      var addresses = new List<string>();
+      if (currentHostnameFQDN != currentHostname) 
+        addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentHostname, port.ToString()));
+      addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentHostnameFQDN, port.ToString()));
+      addresses.Add(String.Format("{0}{1}:{2}/", prefix, myIPAddress.ToString(), port.ToString()));
+      myEndpointHostname = String.Join(" ", addresses.ToArray());
+
+      myServices = "DUMMY1.0";
+
+      ListenUDP();
+    }
+
+    public void Close()
+    {
+      myUdpClient.Close();
+    }
+
+    public static string GetLocalhostFQDN()
+    {
+      string domainName = String.Empty;
+      try
+      {
+        domainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+      }
+      catch (Exception)
+      { }
+     
+      var p = "localhost";
+      try
+      {
+        p = Dns.GetHostName();
+        if (!string.IsNullOrEmpty(domainName))
+        {
+          if (!p.ToLowerInvariant().EndsWith("." + domainName.ToLowerInvariant()))
+          {
+            p = p + "." + domainName;
+          }
+        }
+      }
+      catch (Exception)
+      { }
+
+      return p;
+    }
+    private void ListenUDP()
+    {
+      var local = new IPEndPoint(IPAddress.Any, DiscoveryCommon.ServerUDPPorts[0]);
+      var udpClient = new UdpClient();
+      udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+      udpClient.ExclusiveAddressUse = false;
+      udpClient.Client.Bind(local);
+      var s = new DiscoveryCommon.UdpState(local, udpClient);
+      udpClient.BeginReceive(ReceiveCallback, s);
+      myUdpClient = udpClient;
+    }
+
+    private void ReceiveCallback(IAsyncResult ar)
+    {
+      var s = (DiscoveryCommon.UdpState)ar.AsyncState;
+      UdpClient u = s.UdpClient;
+
+      try
+      {
+        IPEndPoint e = s.EndPoint;
+        var bytes = u.EndReceive(ar, ref e);
+
+        DiscoveryCommon.ServiceClientInfo receivedData = null;
+
+        receivedData = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceClientInfo>(bytes);
+
+        System.Diagnostics.Debug.WriteLine("Discovery ping from: {0}:{1}", receivedData.IPAddress, receivedData.Port);
+
+        // Answer the host the ping actually came from, on the port it listens on
+        var replyTarget = new DiscoveryCommon.ServiceClientInfo(e.Address.ToString(), receivedData.Port);
+
+        SendServerPingBack(replyTarget);
+
+        u.BeginReceive(ReceiveCallback, s);
+      }
+      catch (Exception)
+      {
+      }
+    }
+
+    private void SendServerPingBack(DiscoveryCommon.ServiceClientInfo client)
+    {
+      using (var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+      {
+        var endPoint = new IPEndPoint(IPAddress.Parse(client.IPAddress), client.Port);
+
+        var data = DiscoveryCommon.SerializeObject<DiscoveryCommon.ServiceInfo>(new DiscoveryCommon.ServiceInfo(myServerName, myEndpointAddress, myServices, myEndpointHostname));
+        clientSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        clientSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
+        clientSocket.SendTo(data, endPoint);
+        clientSocket.Close();
+      }
+    }
+  }
+}
