@@ -92,10 +92,12 @@ namespace BxServiceBroker
 			else if ( request.Headers.Contains( "Database" ) )
 			{
 				request.Properties[ "WMS_DATABASE" ] = request.Headers.GetValues( "Database" ).FirstOrDefault();
+				request.Properties[ "BX_DATABASE" ] = request.Properties[ "WMS_DATABASE" ];
 				IEnumerable<string> rftokens;
 				if ( request.Headers.TryGetValues( "Token", out rftokens ) )
 				{
 					request.Properties[ "WMS_ACCESSTOKEN" ] = rftokens.First();
+					request.Properties[ "BX_ACCESSTOKEN" ] = rftokens.First();
 				}
 			}
 			else

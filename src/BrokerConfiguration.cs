@@ -161,9 +161,8 @@ namespace BxServiceBroker
 
 		protected bool GetParameterBool( string name, bool defaultValue )
 		{
-			if ( this.ServiceEntry.GetParameter( name ) != null
-				&& this.ServiceEntry.GetParameter( name ).ToLower() == "true" )
-				return true;
+			if ( this.ServiceEntry.GetParameter( name ) != null )
+				return this.ServiceEntry.GetParameter( name ).ToLower() == "true";
 
 			return defaultValue;
 		}

@@ -738,7 +738,7 @@ namespace BxServiceBroker
 
         public IList<RequestLogEntry> GetLogsReverseOrder(int limit)
         {
-            var al = myRequestLogger.RequestLog.Select(item => item.CloneWithoutDetails()).Reverse().ToList();
+            var al = myRequestLogger.RequestLog.Select(item => item.CloneWithoutDetails()).Reverse().Take(limit).ToList();
             return al;
         }
 

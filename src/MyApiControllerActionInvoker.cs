@@ -291,7 +291,7 @@ namespace BxServiceBroker
                 //
                 // Check if started just one and notify others
                 //
-                if (ti.TaskState == TaskState.Running)
+                if (pe != null)
                 {
                     lock (pe.entryLock)
                     {
