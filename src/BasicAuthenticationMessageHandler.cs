@@ -50,6 +50,9 @@ namespace BxServiceBroker
 				  .StartNew( () => CreateNonApiResponse( request ) );
 			}
 
+			// Buffered, so that the body is still there for the communication data log after the action's binding read it
+			if ( request.Content != null )
+				request.Content.LoadIntoBufferAsync().Wait();
 			request.Properties.Add( "BX_DATABASE", "" );
 			request.Properties.Add( "BX_USER", "" );
 			request.Properties.Add( "BX_ACCESSTOKEN", "" );

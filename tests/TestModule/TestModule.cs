@@ -19,10 +19,10 @@ namespace TestModule
         public void SetConnectionManager(IWebAPIConnectionManager manager) { ConnectionManager = manager; Calls.Add("SetConnectionManager"); }
         public void BrokerReady(IUnityContainer container) { Calls.Add("BrokerReady"); }
 
-        // LIC1: one connection at a time; LICUSER: only the user "licensed"
+        // LIC_A, LIC_B, LIC_C: one connection at a time; LICUSER: only the user "licensed"
         public Dictionary<string, int> GetMaxConcurrentConnectionsWithSystemId(string company, string installationNumber, string systemNumber)
         {
-            return new Dictionary<string, int>() { { "LIC1", 1 }, { "LICUSER", -999 } };
+            return new Dictionary<string, int>() { { "LIC_A", 1 }, { "LIC_B", 1 }, { "LIC_C", 1 }, { "LICUSER", -999 } };
         }
 
         public bool CheckCompany(IActionTaskInfoAccess ti) { return ti.Company != ""; }
@@ -35,13 +35,13 @@ namespace TestModule
     {
         public string Get() { return "hello"; }
 
-        [Route("api/test/calls")]
+        [Route("api/test/do/calls")]
         public List<string> GetCalls() { return TestModuleEntry.Calls; }
 
-        [Route("api/test/fail")]
+        [Route("api/test/do/fail")]
         public string GetFail() { throw new InvalidOperationException("test failure"); }
 
-        [Route("api/test/restart")]
+        [Route("api/test/do/restart")]
         public string GetRestart() { throw new Exception("[RESTARTSERVER] test"); }
 
         [Route("api/test/sleep/{seconds}")]
