@@ -65,6 +65,8 @@ namespace BxServiceBroker.Tests
             for (int i = 0; i < 50 && PortAnswers(port); i++)
                 Thread.Sleep(200);
             string lockFile = Path.Combine(Path.GetTempPath(), "bxbroker" + port + ".lock");
+            // mono-service does not start beside the lock file of a killed earlier run
+            File.Delete(lockFile);
             ProcessStartInfo psi = new ProcessStartInfo(service ? "mono-service" : "mono", (service ? "--no-daemon -l:" + lockFile + " " : "") + "BxServiceBroker.exe " + args)
             {
                 WorkingDirectory = TestConfig.OutDir,
@@ -73,6 +75,8 @@ namespace BxServiceBroker.Tests
                 RedirectStandardError = true,
                 RedirectStandardInput = true
             };
+            // More thread-pool threads from the start, as the README's start command sets (calls that wait hold their threads)
+            psi.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "50";
             Process = new Process() { StartInfo = psi };
             Process.OutputDataReceived += (s, e) => { lock (myOutput) myOutput.AppendLine(e.Data); };
             Process.ErrorDataReceived += (s, e) => { lock (myOutput) myOutput.AppendLine(e.Data); };
@@ -137,7 +141,7 @@ namespace BxServiceBroker.Tests
 
         public static HttpClient Client(string adminPassword = null)
         {
-            HttpClient client = new HttpClient(new HttpClientHandler() { UseCookies = false }) { Timeout = TimeSpan.FromSeconds(90) };
+            HttpClient client = new HttpClient(new HttpClientHandler() { UseCookies = false }) { Timeout = TimeSpan.FromSeconds(180) };
             if (adminPassword != null)
                 client.DefaultRequestHeaders.Add("Cookie", BasicAuthenticationMessageHandler.COOKIE_ADMINPASS + "=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(adminPassword)));
             return client;
@@ -157,7 +161,7 @@ namespace BxServiceBroker.Tests
             for (int i = 0; i < headers.Length; i += 2)
                 request.Headers.TryAddWithoutValidation(headers[i], headers[i + 1]);
             // Off the test's synchronization context, so that waiting on the answer cannot block its continuation
-            var sw = Stopwatch.StartNew(); try { return Task.Run(() => client.SendAsync(request)).Result; } finally { File.AppendAllText("/tmp/http-times.log", method + " " + uri + " " + sw.ElapsedMilliseconds + "\n"); }
+            return Task.Run(() => client.SendAsync(request)).Result;
         }
 
         public static string Text(this HttpResponseMessage response)

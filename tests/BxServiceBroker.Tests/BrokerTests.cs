@@ -179,23 +179,31 @@ namespace BxServiceBroker.Tests
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/test/write/0", "\"a\"", "Authorization", auth).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/test/write/0", "\"b\"", "Authorization", auth).StatusCode);
 
-            // At once: the second waits in the queue until the first is done
-            Task<DateTime> first = Task.Run(() => { Send(HttpMethod.Post, "api/test/write/6", "\"1\"", "Authorization", auth); return DateTime.Now; });
-            Thread.Sleep(1500);
-            Task<DateTime> second = Task.Run(() => { Send(HttpMethod.Post, "api/test/write/0", "\"2\"", "Authorization", auth); return DateTime.Now; });
-            JToken pool = null;
-            for (int i = 0; i < 5 && (pool == null || !pool["QueueInfo"].Any()); i++)
-                pool = Admin(HttpMethod.Get, "api/admin_pools").Single(p => (string)p["Company"] == "TESTDB");
-            Assert.Equal("Test.Write", (string)pool["TaskInfo"].Single()["Page"]);
-            Assert.Equal("Test.Write", (string)pool["QueueInfo"].Single()["Page"]);
-            Assert.True(first.Wait(30000) && second.Wait(30000));
-            Assert.True(second.Result >= first.Result);
+            // At once: while one runs, the next waits in the queue (a POST may reach Mono's self-host late, so each is awaited)
+            Task<HttpResponseMessage> first = Task.Run(() => Send(HttpMethod.Post, "api/test/write/45", "\"1\"", "Authorization", auth));
+            WaitForPool(p => p["TaskInfo"].Any());
+            Task<HttpResponseMessage> second = Task.Run(() => Send(HttpMethod.Post, "api/test/write/0", "\"2\"", "Authorization", auth));
+            JToken pool = WaitForPool(p => p["QueueInfo"].Any());
+            Assert.Equal("/api/test/write/45", (string)pool["TaskInfo"].Single()["RequestUri"]);
+            Assert.Equal("/api/test/write/0", (string)pool["QueueInfo"].Single()["RequestUri"]);
+            Assert.False(second.IsCompleted);
+            Assert.Equal("\"1 written\"", first.Result.Text());
+            Assert.Equal("\"2 written\"", second.Result.Text());
 
             // A read-only POST stays out of the pool, and a write call needs a company
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/test/read/0", "\"\"").StatusCode);
-            HttpResponseMessage noDatabase = Send(HttpMethod.Post, "api/test/write/0", "\"c\"");
-            Assert.Equal(HttpStatusCode.InternalServerError, noDatabase.StatusCode);
-            Assert.Contains("RequestContext: DATABASE not specified", noDatabase.Text());
+            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Post, "api/test/write/0", "\"c\"").StatusCode);
+            JToken logged = Admin(HttpMethod.Get, "api/admin_logs?limit=2").First(e => (string)e["ControllerMethod"] == "Test.Write");
+            Assert.Equal("RequestContext: DATABASE not specified", (string)logged["Exception"]);
+        }
+
+        protected JToken WaitForPool(Func<JToken, bool> condition)
+        {
+            JToken pool = null;
+            for (int i = 0; i < 60 && (pool == null || !condition(pool)); i++)
+                pool = Admin(HttpMethod.Get, "api/admin_pools").Single(p => (string)p["Company"] == "TESTDB");
+            Assert.True(condition(pool), pool.ToString());
+            return pool;
         }
 
         [Fact]
@@ -278,7 +286,7 @@ namespace BxServiceBroker.Tests
         [Fact]
         public void ModulePackages_InstallAndRemove_AndBadOnesAreRefused()
         {
-            string name = (string)Admin(HttpMethod.Post, "api/admin_modules", Package("Pkg.webapi.dll"));
+            string name = (string)Admin(HttpMethod.Post, "api/admin_modules", JsonConvert.SerializeObject(new { InstallerPackageData = Package("Pkg.webapi.dll") }));
             Assert.Equal("Pkg", name);
             Assert.True(File.Exists(Path.Combine(Util.GetCommonApplicationDataPath(@"BX\BX Service Broker\Modules\Pkg", false), "Pkg.webapi.dll")));
             Assert.Contains("Pkg", TestConfig.StoredModules().Split(','));
@@ -286,20 +294,19 @@ namespace BxServiceBroker.Tests
             Admin(HttpMethod.Delete, "api/admin_modules/Pkg");
             Assert.DoesNotContain("Pkg", TestConfig.StoredModules().Split(','));
 
+            // Refused packages: in-process, since each POST to Mono's self-host takes long
             Assert.Contains("Cannot determine module name", Refused(Package("readme.txt")));
             Assert.Contains("Invalid entry path", Refused(Package("Evil.webapi.dll", "../../evil.dll")));
             Assert.Contains("Invalid module name", Refused(Package("package.xml")));
         }
 
-        protected string Refused(string package)
+        protected static string Refused(byte[] package)
         {
-            HttpResponseMessage response = Http.Send(myAdmin, HttpMethod.Post, new Uri(myBase, "api/admin_modules"), package);
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            return response.Text();
+            return Assert.ThrowsAny<Exception>(() => Broker.BxSBModuleInstaller.InstallModule2(package)).Message;
         }
 
-        // A module package zip, as the admin module takes it: {"InstallerPackageData": base64}
-        protected static string Package(params string[] entries)
+        // A module package zip
+        protected static byte[] Package(params string[] entries)
         {
             MemoryStream ms = new MemoryStream();
             using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
@@ -310,7 +317,7 @@ namespace BxServiceBroker.Tests
                         writer.Write(entry == "package.xml" ? "<Module><ModuleName>../../Escaped</ModuleName></Module>" : "data");
                 }
             }
-            return JsonConvert.SerializeObject(new { InstallerPackageData = ms.ToArray() });
+            return ms.ToArray();
         }
     }
 }

@@ -150,6 +150,45 @@ namespace BxServiceBroker.Tests
             {
                 CheckAccessTokens();
             }
+
+            public void CheckRunaways()
+            {
+                CheckRunawayProcessesAndKill();
+            }
+        }
+
+        private class RunningTasks : ModuleManager
+        {
+            public void Add(Admin.Data.ActionTaskInfo ti)
+            {
+                myRunningTasks.Add(ti.ID, ti);
+            }
+        }
+
+        [Fact]
+        public void RunawayTaskIsKilled_OnlyAfterItsMaxDuration()
+        {
+            string ended = null;
+            Thread thread = new Thread(() =>
+            {
+                try { Thread.Sleep(30000); ended = "slept"; }
+                catch (ThreadInterruptedException) { ended = "killed"; }
+            });
+            thread.Start();
+            RunningTasks modMan = new RunningTasks();
+            Admin.Data.ActionTaskInfo young = new Admin.Data.ActionTaskInfo() { ID = "1", Start = DateTimeOffset.Now, TaskMaxDuration = 60 };
+            young.SetThread(thread);
+            modMan.Add(young);
+
+            new MonitorProbe(modMan).CheckRunaways();
+            Assert.True(thread.IsAlive);
+
+            Admin.Data.ActionTaskInfo runaway = new Admin.Data.ActionTaskInfo() { ID = "2", Start = DateTimeOffset.Now.AddSeconds(-5), TaskMaxDuration = 4, RequestUri = "/api/x" };
+            runaway.SetThread(thread);
+            modMan.Add(runaway);
+            new MonitorProbe(modMan).CheckRunaways();
+            Assert.True(thread.Join(5000));
+            Assert.Equal("killed", ended);
         }
 
         [Fact]
