@@ -136,6 +136,14 @@ namespace BxServiceBroker.Tests
             Company = company;
             return new Dictionary<string, int> { { "LIC", 3 } };
         }
+
+        public string FeedbackCompany;
+
+        public DateTime SendFeedbackDataFromDatabaseAndDeleteRecords(string company)
+        {
+            FeedbackCompany = company;
+            return DateTime.Now;
+        }
     }
 
     public class ControllerProcessMonitorTests
@@ -206,7 +214,7 @@ namespace BxServiceBroker.Tests
         }
 
         [Fact]
-        public void RunCallsTokenUpdatesRefreshesDueLicencesAndStopsOnRequest()
+        public void RunCallsTokenUpdatesFeedbackAndDueLicenceRefresh_AndStopsOnRequest()
         {
             ModuleManager modMan = new ModuleManager();
             modMan.Stopwatch = Stopwatch.StartNew();
@@ -217,7 +225,10 @@ namespace BxServiceBroker.Tests
             modMan.LicenceHandlerTypesAndClasses[type] = handler;
             modMan.LicenseCheckTimings["TESTDB"] = new BxDictionary<Type, Tuple<DateTime, TimeSpan>>();
             modMan.LicenseCheckTimings["TESTDB"][type] = Tuple.Create(DateTime.Now.AddDays(-1), modMan.LicenceCheckInterval);
-            modMan.AccessTokens["TESTDB"] = new Dictionary<string, ModuleManager.AccessTokenContainer>();
+            modMan.AccessTokens["TESTDB"] = new Dictionary<string, ModuleManager.AccessTokenContainer> { { "OLD", new ModuleManager.AccessTokenContainer() } };
+            modMan.LastFeedbackType = type;
+            modMan.LastFeedbackClass = handler;
+            modMan.LastFeedbackActivation["TESTDB"] = Tuple.Create(DateTime.MinValue, new BxTime(0));
 
             ControllerProcessMonitor monitor = new ControllerProcessMonitor(modMan);
             Thread thread = new Thread(monitor.Run) { IsBackground = true };
@@ -228,6 +239,8 @@ namespace BxServiceBroker.Tests
             Assert.True(wasCalled, "the token update action was not called");
 
             Assert.Equal("TESTDB", handler.Company);
+            Assert.Equal("TESTDB", handler.FeedbackCompany);
+            Assert.True(DateTime.Now - modMan.LastFeedbackActivation["TESTDB"].Item1 < TimeSpan.FromMinutes(1));
             Assert.Equal(3, modMan.AccessTokens["TESTDB"]["LIC"].maxConcurrentConnection);
             Assert.True(DateTime.Now - modMan.LicenseCheckTimings["TESTDB"][type].Item1 < TimeSpan.FromMinutes(1));
         }
