@@ -51,7 +51,7 @@ namespace BxServiceBroker
 			}
 
 			// Buffered, so that the body is still there for the communication data log after the action's binding read it
-			if ( request.Content != null )
+			if ( request.Content != null && BrokerConfiguration.Me.LogCommunicationDataDetails )
 				request.Content.LoadIntoBufferAsync().Wait();
 			request.Properties.Add( "BX_DATABASE", "" );
 			request.Properties.Add( "BX_USER", "" );
