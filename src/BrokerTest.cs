@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Text;
 using BxServiceBroker.Admin.Data;
 using Newtonsoft.Json;
 
@@ -10,8 +11,12 @@ namespace BxServiceBrokerTest
     {
         public void Test(Uri baseAddress)
         {
-            using (HttpClient client = new HttpClient())
+            using (HttpClient client = new HttpClient(new HttpClientHandler() { UseCookies = false }))
             {
+                // The stored admin password as the login page sends it
+                BxServiceLib.Configuration.ParameterEntry adminPwd = BxServiceBroker.BrokerConfiguration.Me.ServiceConfiguration.ServiceConfig.GlobalParameters.Find(i => i.Name == "ADMINPWD");
+                if (adminPwd != null && !string.IsNullOrEmpty(adminPwd.Value))
+                    client.DefaultRequestHeaders.Add("Cookie", BxServiceBroker.BasicAuthenticationMessageHandler.COOKIE_ADMINPASS + "=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(adminPwd.Value)));
                 HttpResponseMessage response = client.GetAsync(new Uri(baseAddress, "api/admin_status")).Result;
                 response.EnsureSuccessStatusCode();
                 StatusInfo status = JsonConvert.DeserializeObject<StatusInfo>(response.Content.ReadAsStringAsync().Result);

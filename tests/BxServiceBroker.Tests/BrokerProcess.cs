@@ -54,39 +54,51 @@ namespace BxServiceBroker.Tests
     // The broker exe started as users start it: in a console, or under mono-service
     public class BrokerProcess : IDisposable
     {
-        public readonly Process Process;
+        public Process Process { get; private set; }
         public readonly Uri BaseAddress;
         protected StringBuilder myOutput = new StringBuilder();
 
         public BrokerProcess(int port, string args = "", bool service = false, string waitFor = "Listening on")
         {
             BaseAddress = new Uri("http://localhost:" + port + "/");
-            // A broker of an earlier test may still be closing its port
-            for (int i = 0; i < 50 && PortAnswers(port); i++)
-                Thread.Sleep(200);
-            string lockFile = Path.Combine(Path.GetTempPath(), "bxbroker" + port + ".lock");
-            // mono-service does not start beside the lock file of a killed earlier run
-            File.Delete(lockFile);
-            ProcessStartInfo psi = new ProcessStartInfo(service ? "mono-service" : "mono", (service ? "--no-daemon -l:" + lockFile + " " : "") + "BxServiceBroker.exe " + args)
+            for (int attempt = 1; ; attempt++)
             {
-                WorkingDirectory = TestConfig.OutDir,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                RedirectStandardInput = true
-            };
-            // More thread-pool threads from the start, as the README's start command sets (calls that wait hold their threads)
-            psi.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "50";
-            Process = new Process() { StartInfo = psi };
-            Process.OutputDataReceived += (s, e) => { lock (myOutput) myOutput.AppendLine(e.Data); };
-            Process.ErrorDataReceived += (s, e) => { lock (myOutput) myOutput.AppendLine(e.Data); };
-            Process.Start();
-            Process.BeginOutputReadLine();
-            Process.BeginErrorReadLine();
-            Process.StandardInput.Close();
-            if (waitFor != null)
-                Assert.True(WaitFor(waitFor, 60), "Broker did not print '" + waitFor + "':\n" + Output);
+                // A broker of an earlier test (or of the failed attempt) may still be closing its port
+                for (int i = 0; i < 50 && PortAnswers(port); i++)
+                    Thread.Sleep(200);
+                string lockFile = Path.Combine(Path.GetTempPath(), "bxbroker" + port + ".lock");
+                // mono-service does not start beside the lock file of a killed earlier run
+                File.Delete(lockFile);
+                ProcessStartInfo psi = new ProcessStartInfo(service ? "mono-service" : "mono", (service ? "--no-daemon -l:" + lockFile + " " : "") + "BxServiceBroker.exe " + args)
+                {
+                    WorkingDirectory = TestConfig.OutDir,
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    RedirectStandardInput = true
+                };
+                // More thread-pool threads from the start, as the README's start command sets (calls that wait hold their threads)
+                psi.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "50";
+                myOutput = new StringBuilder();
+                StringBuilder output = myOutput;
+                Process = new Process() { StartInfo = psi };
+                Process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                Process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                Process.Start();
+                Process.BeginOutputReadLine();
+                Process.BeginErrorReadLine();
+                Process.StandardInput.Close();
+                if (waitFor == null || WaitFor(waitFor, 60))
+                    return;
+                // Mono's open race (README, "Under Mono"): that start is simply made once more
+                if (attempt > 1 || !Output.Contains(OpenRace))
+                    Assert.True(false, "Broker did not print '" + waitFor + "':\n" + Output);
+                Dispose();
+            }
         }
+
+        // The frame of the NullReferenceException that Mono's WCF listener throws at times when the server is opened
+        public const string OpenRace = "HttpSelfHostServer.BeginAcceptChannel";
 
         public static bool PortAnswers(int port)
         {
@@ -110,7 +122,7 @@ namespace BxServiceBroker.Tests
         {
             for (int i = 0; i < seconds * 10 && !Output.Contains(text); i++)
             {
-                if (Process.HasExited && !Output.Contains(text))
+                if ((Process.HasExited || Output.Contains(OpenRace)) && !Output.Contains(text))
                 {
                     Thread.Sleep(200);
                     return Output.Contains(text);

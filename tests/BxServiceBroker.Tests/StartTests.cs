@@ -18,9 +18,9 @@ namespace BxServiceBroker.Tests
     [Collection("Broker")]
     public class StartTests
     {
-        protected static JObject Status(Uri baseAddress)
+        protected static JObject Status(Uri baseAddress, string adminPassword = null)
         {
-            return JObject.Parse(Http.Send(Http.Client(), HttpMethod.Get, new Uri(baseAddress, "api/admin_status")).Text());
+            return JObject.Parse(Http.Send(Http.Client(adminPassword), HttpMethod.Get, new Uri(baseAddress, "api/admin_status")).Text());
         }
 
         [Fact]
@@ -41,13 +41,16 @@ namespace BxServiceBroker.Tests
         [Fact]
         public void CommandLine_OverridesPortModulesAndDatabase()
         {
-            TestConfig.Write("PORT", "50312", "MODULES", "Other.dll");
+            TestConfig.Write("PORT", "50312", "MODULES", "Other.dll", "ADMINPWD", "secret");
             string moduleDir = Util.GetCommonApplicationDataPath(@"BX\BX Service Broker\Modules\TestModule", true);
             File.Copy(TestConfig.TestModulePath, Path.Combine(moduleDir, "TestModule.webapi.dll"), true);
 
             using (BrokerProcess broker = new BrokerProcess(50313, "-port 50313 -modules TestModule -database TESTDB"))
             {
-                JObject status = Status(broker.BaseAddress);
+                // The console self-test sends the stored admin password
+                Assert.True(broker.WaitFor("Module TestModule: OK", 60), broker.Output);
+                Assert.Contains("Self-test: server version", broker.Output);
+                JObject status = Status(broker.BaseAddress, "secret");
                 Assert.Equal(new[] { "TestModule", "BxServiceBroker.Admin.WebAPI.dll" }, status["Modules"].Select(m => (string)m["ModuleName"]));
                 Assert.All(status["Modules"], m => Assert.Equal("OK", (string)m["RunStatus"]));
                 Assert.Equal(new[] { "TESTDB" }, status["Databases"].Select(d => (string)d["DatabaseName"]));
