@@ -56,7 +56,7 @@ namespace BxServiceBroker.Tests
     {
         public Process Process { get; private set; }
         public readonly Uri BaseAddress;
-        protected StringBuilder myOutput = new StringBuilder();
+        protected StringBuilder myOutput;
 
         public BrokerProcess(int port, string args = "", bool service = false, string waitFor = "Listening on")
         {
