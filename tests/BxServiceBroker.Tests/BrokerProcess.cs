@@ -90,8 +90,8 @@ namespace BxServiceBroker.Tests
                 Process.StandardInput.Close();
                 if (waitFor == null || WaitFor(waitFor, 60))
                     return;
-                // Mono's open race (README, "Under Mono"): that start is simply made once more
-                if (attempt > 1 || !Output.Contains(OpenRace))
+                // Mono's open race (README, "Under Mono"): the broker is started again, up to three times
+                if (attempt > 3 || !Output.Contains(OpenRace))
                     Assert.True(false, "Broker did not print '" + waitFor + "':\n" + Output);
                 Dispose();
             }

@@ -124,11 +124,19 @@ namespace BxServiceBroker.Tests
             if (!File.Exists(Path.Combine(certDir, "50319.cer")))
                 Process.Start(new ProcessStartInfo("makecert", "-r -n CN=localhost -sv 50319.pvk 50319.cer") { WorkingDirectory = certDir, UseShellExecute = false }).WaitForExit();
 
-            using (BrokerProcess broker = new BrokerProcess(50318))
+            using (BrokerProcess broker = new BrokerProcess(50318, waitFor: "Listening on https://localhost:50319/"))
             {
-                Assert.Contains("Listening on https://localhost:50319/", broker.Output);
                 HttpClient client = new HttpClient(new HttpClientHandler() { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true });
-                HttpResponseMessage response = Http.Send(client, HttpMethod.Get, new Uri("https://localhost:50319/api/admin_status"));
+                HttpResponseMessage response;
+                try
+                {
+                    response = Http.Send(client, HttpMethod.Get, new Uri("https://localhost:50319/api/admin_status"));
+                }
+                catch (AggregateException e) when (e.InnerException is HttpRequestException)
+                {
+                    // Mono's listener drops an accepted TLS connection at times when its handshake fails: asked once more
+                    response = Http.Send(client, HttpMethod.Get, new Uri("https://localhost:50319/api/admin_status"));
+                }
                 Assert.Equal("Running", (string)JObject.Parse(response.Text())["Status"]);
             }
         }
