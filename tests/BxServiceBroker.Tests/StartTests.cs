@@ -127,15 +127,16 @@ namespace BxServiceBroker.Tests
             using (BrokerProcess broker = new BrokerProcess(50318, waitFor: "Listening on https://localhost:50319/"))
             {
                 HttpClient client = new HttpClient(new HttpClientHandler() { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true });
+                Uri status = new Uri("https://localhost:50319/api/admin_status");
                 HttpResponseMessage response;
                 try
                 {
-                    response = Http.Send(client, HttpMethod.Get, new Uri("https://localhost:50319/api/admin_status"));
+                    response = Http.Send(client, HttpMethod.Get, status);
                 }
                 catch (AggregateException e) when (e.InnerException is HttpRequestException)
                 {
                     // Mono's listener drops an accepted TLS connection at times when its handshake fails: asked once more
-                    response = Http.Send(client, HttpMethod.Get, new Uri("https://localhost:50319/api/admin_status"));
+                    response = Http.Send(client, HttpMethod.Get, status);
                 }
                 Assert.Equal("Running", (string)JObject.Parse(response.Text())["Status"]);
             }
