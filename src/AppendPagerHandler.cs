@@ -17,6 +17,8 @@ namespace BxServiceBroker
 				(task) =>
 				{
 					HttpResponseMessage response = task.Result;
+					if ( response.Content == null )
+						return response;
 					var responseStr = response.Content.ReadAsStringAsync().Result;
                     string newXMLhead = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?>";
                     string newRes = newXMLhead + responseStr;

@@ -105,8 +105,8 @@ namespace BxServiceBroker
 			}
 			else
 			{
-
-				System.Threading.Thread.CurrentPrincipal = new GenericPrincipal( new GenericIdentity( "test", "Basic" ), new string[] { } );
+				// No credentials: an unauthenticated principal (an empty name is not authenticated)
+				System.Threading.Thread.CurrentPrincipal = new GenericPrincipal( new GenericIdentity( "" ), new string[] { } );
 			}
 
 			return base.SendAsync( request, cancellationToken )
@@ -129,7 +129,7 @@ namespace BxServiceBroker
 							  responseCompleted.Content = new CompressedContent( responseCompleted.Content, enc );
 					  }
 					  return responseCompleted;
-				  }, TaskContinuationOptions.OnlyOnRanToCompletion
+				  }
 			   );
 		}
 

@@ -180,6 +180,7 @@ namespace BxServiceBroker
 
 			this.KillTimeSeconds = ServiceEntry.GetParameterInt( BrokerConfiguration.CONFENTRY_KILLTIME, 30 );
 			this.KillLongTimeSeconds = ServiceEntry.GetParameterInt( BrokerConfiguration.CONFENTRY_KILLLONGTIME, 300 );
+			this.KillMemoryMegabytes = ServiceEntry.GetParameterInt( BrokerConfiguration.CONFENTRY_KILLMEMORY, 1000 );
 
 			this.DebugWritelineLogging = GetParameterBool( CONFENTRY_DEBUGWRITELINELOG, false );
 			this.DiscoveryService = GetParameterBool( CONFENTRY_DISCOVERY, true );

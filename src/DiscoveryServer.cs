@@ -117,10 +117,17 @@ namespace BxServiceBroker
         var replyTarget = new DiscoveryCommon.ServiceClientInfo(e.Address.ToString(), receivedData.Port);
 
         SendServerPingBack(replyTarget);
-
-        u.BeginReceive(ReceiveCallback, s);
       }
       catch (Exception)
+      {
+      }
+
+      // Armed again whatever this datagram brought, until Close disposes the client
+      try
+      {
+        u.BeginReceive(ReceiveCallback, s);
+      }
+      catch (ObjectDisposedException)
       {
       }
     }

@@ -883,11 +883,14 @@ namespace BxServiceBroker
         {
             bool result = false;
             Dictionary<string, AccessTokenContainer> alist = null;
-            if (myAccessTokens.TryGetValue(company, out alist))
+            lock (myAccessTokenLock)
             {
-                foreach (var alvl in alist.Values)
+                if (myAccessTokens.TryGetValue(company, out alist))
                 {
-                    if (alvl.connections.Remove(accessToken)) result = true;
+                    foreach (var alvl in alist.Values)
+                    {
+                        if (alvl.connections.Remove(accessToken)) result = true;
+                    }
                 }
             }
             return result;

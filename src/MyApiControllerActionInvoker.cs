@@ -219,21 +219,24 @@ namespace BxServiceBroker
 
                         while (ti.TaskState != TaskState.Running)
                         {
-                            lock (pe.entryLock)
+                            // held from the check to the wait, so that a finishing call cannot pulse in between
+                            lock (pe.waitLock)
                             {
-                                if( pe.runningTasks.Count < myConcurrentTasks) 
-                                    if (pe.queuedTasks.Peek() == ti.ID)
-                                    {
-                                        pe.queuedTasks.Dequeue();
-                                        pe.runningTasks.Add(ti.ID, ti.ID);
-                                        ti.TaskState = TaskState.Running;
-                                    }
-                            }
-                            // if this call not yet executed, wait for someone to finish and check it
-                            if (ti.TaskState != TaskState.Running)
-                            {
-                                lock (pe.waitLock)
+                                lock (pe.entryLock)
+                                {
+                                    if( pe.runningTasks.Count < myConcurrentTasks) 
+                                        if (pe.queuedTasks.Peek() == ti.ID)
+                                        {
+                                            pe.queuedTasks.Dequeue();
+                                            pe.runningTasks.Add(ti.ID, ti.ID);
+                                            ti.TaskState = TaskState.Running;
+                                        }
+                                }
+                                // if this call not yet executed, wait for someone to finish and check it
+                                if (ti.TaskState != TaskState.Running)
+                                {
                                     Monitor.Wait(pe.waitLock);
+                                }
                             }
                         }
                         ti.Start = DateTimeOffset.Now;
@@ -270,6 +273,7 @@ namespace BxServiceBroker
                 {
                     Logger.Warn("Thread interrupted (by process kill), request: {0}", ti.RequestUri);
                     ti.Exception = "Thread interrupted (by process kill)";
+                    throw new Exception("Thread interrupted by process kill");
                 }
                 catch (ThreadAbortException tae)
                 {
@@ -296,6 +300,13 @@ namespace BxServiceBroker
                     lock (pe.entryLock)
                     {
                         pe.runningTasks.Remove(ti.ID);
+                        // a call killed while queued leaves the queue, else the calls behind it would wait forever
+                        if (pe.queuedTasks.Contains(ti.ID))
+                        {
+                            string[] others = pe.queuedTasks.Where(id => id != ti.ID).ToArray();
+                            pe.queuedTasks.Clear();
+                            foreach (string id in others) pe.queuedTasks.Enqueue(id);
+                        }
                     }
                     lock (pe.waitLock)
                         Monitor.PulseAll(pe.waitLock);

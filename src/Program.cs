@@ -383,9 +383,10 @@ namespace BxServiceBroker
             }
 
             // In service mode these lines run right after a successful start, so there the load
-            // and resolve handlers are active only during startup.
+            // handler is active only during startup; the resolve handler stays for the module
+            // dependencies that requests load later.
             AppDomain.CurrentDomain.AssemblyLoad -= CurrentDomain_AssemblyLoad;
-            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
+            if (!IsService) AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             Logger.Info("Run() done");
         }
 
@@ -538,9 +539,8 @@ namespace BxServiceBroker
             // Requests with no requesting assembly are left to the default probing.
             if (args.RequestingAssembly == null) return null;
 
-            // Candidates are compared with the version of the requesting assembly, not the version
-            // named in the request.
-            Version requestingAssemblyVersion = args.RequestingAssembly.GetName().Version;
+            // Candidates are compared with the version named in the request.
+            Version requestedAssemblyVersion = new AssemblyName(args.Name).Version;
             Assembly retval;
 
             string modpath = "";
@@ -565,7 +565,7 @@ namespace BxServiceBroker
                         if (File.Exists(modpath))
                         {
                             Version v1 = AssemblyName.GetAssemblyName(modpath).Version;
-                            if (v1.CompareTo(requestingAssemblyVersion) == 0)
+                            if (v1.CompareTo(requestedAssemblyVersion) == 0)
                             {
                                 break;
                             }
@@ -574,7 +574,7 @@ namespace BxServiceBroker
                         if (File.Exists(modpath))
                         {
                             Version v1 = AssemblyName.GetAssemblyName(modpath).Version;
-                            if (v1.CompareTo(requestingAssemblyVersion) == 0)
+                            if (v1.CompareTo(requestedAssemblyVersion) == 0)
                             {
                                 break;
                             }

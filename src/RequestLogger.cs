@@ -29,7 +29,7 @@ namespace BxServiceBroker
 
         protected void AddLog( RequestLogEntry le )
         {
-            if (this.myRequestLogMemoryBuffer.Count > MEMORYRECORDS_NUM)
+            if (this.myRequestLogMemoryBuffer.Count >= MEMORYRECORDS_NUM)
                 this.myRequestLogMemoryBuffer.RemoveAt(0);
             this.myRequestLogMemoryBuffer.Add(le);
         }

@@ -87,67 +87,74 @@ namespace BxServiceBroker.Broker
             string tmpPath = Path.GetTempFileName();
             File.WriteAllBytes(tmpPath, installerPackageData);
             ZipFile zip = new ZipFile(tmpPath);
-
-            foreach (ZipEntry entry in zip.Entries)
+            try
             {
-                if (entry.FileName.EndsWith(DEFAULTWEBAPIDLLSUFFIX, StringComparison.InvariantCultureIgnoreCase))
+                foreach (ZipEntry entry in zip.Entries)
                 {
-                    name = entry.FileName.Substring(0, entry.FileName.Length - DEFAULTWEBAPIDLLSUFFIX.Length);
-                }
-            }
-
-            if (zip.EntryFileNames.Contains(PACKAGEINFOXML))
-            {
-                try
-                {
-                    MemoryStream ms = new MemoryStream();
-                    zip[PACKAGEINFOXML].Extract(ms);
-                    ms.Position = 0;
-                    XmlDocument xdoc = new XmlDocument();
-                    xdoc.XmlResolver = null;
-                    xdoc.Load( ms );
-                    XmlNode xn = xdoc.SelectSingleNode("//ModuleName");
-                    if (xn != null)
+                    if (entry.FileName.EndsWith(DEFAULTWEBAPIDLLSUFFIX, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        name = xn.InnerText;
+                        name = entry.FileName.Substring(0, entry.FileName.Length - DEFAULTWEBAPIDLLSUFFIX.Length);
                     }
                 }
-                catch (Exception e)
+
+                if (zip.EntryFileNames.Contains(PACKAGEINFOXML))
                 {
-                    throw new Exception("Cannot read package xml data " + e.Message, e);
+                    try
+                    {
+                        MemoryStream ms = new MemoryStream();
+                        zip[PACKAGEINFOXML].Extract(ms);
+                        ms.Position = 0;
+                        XmlDocument xdoc = new XmlDocument();
+                        xdoc.XmlResolver = null;
+                        xdoc.Load( ms );
+                        XmlNode xn = xdoc.SelectSingleNode("//ModuleName");
+                        if (xn != null)
+                        {
+                            name = xn.InnerText;
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        throw new Exception("Cannot read package xml data " + e.Message, e);
+                    }
                 }
+
+
+                if (name == null)
+                    throw new Exception("Cannot determine module name");
+                if (name.ToLower().EndsWith(".dll"))
+                    name = name.Substring(0, name.Length - 4);
+
+                Logger.Info( " Module name: " + name );
+
+                string targetDir = BxSBModuleInstaller.GetDirectoryForModule(name);
+                Logger.Info(" Target directory: " + targetDir);
+
+                string modulesDir = Path.Combine(Util.GetCommonApplicationDataPath(USERDATASUBDIR, true), MODULESSUBDIR);
+                if (!IsInsideDirectory(targetDir, modulesDir))
+                    throw new Exception("Invalid module name: " + name);
+
+                foreach (ZipEntry entry in zip.Entries)
+                {
+                    if (!IsInsideDirectory(Path.Combine(targetDir, entry.FileName), targetDir))
+                        throw new Exception("Invalid entry path in package: " + entry.FileName);
+                }
+
+                if (Directory.Exists(targetDir))
+                {                    
+                    string backupDir = BxSBModuleInstaller.GetBackupDirectorForModule(name);
+                    MoveDirectoryContents(targetDir, backupDir);
+                }
+                Directory.CreateDirectory(targetDir);
+
+                zip.ExtractAll(targetDir);
             }
-
-
-            if (name == null)
-                throw new Exception("Cannot determine module name");
-            if (name.ToLower().EndsWith(".dll"))
-                name = name.Substring(0, name.Length - 4);
-
-            Logger.Info( " Module name: " + name );
-
-            string targetDir = BxSBModuleInstaller.GetDirectoryForModule(name);
-            Logger.Info(" Target directory: " + targetDir);
-
-            string modulesDir = Path.Combine(Util.GetCommonApplicationDataPath(USERDATASUBDIR, true), MODULESSUBDIR);
-            if (!IsInsideDirectory(targetDir, modulesDir))
-                throw new Exception("Invalid module name: " + name);
-
-            foreach (ZipEntry entry in zip.Entries)
+            finally
             {
-                if (!IsInsideDirectory(Path.Combine(targetDir, entry.FileName), targetDir))
-                    throw new Exception("Invalid entry path in package: " + entry.FileName);
+                // also when the install is refused: the package file is closed and deleted
+                zip.Dispose();
+                File.Delete(tmpPath);
             }
-
-            if (Directory.Exists(targetDir))
-            {                    
-                string backupDir = BxSBModuleInstaller.GetBackupDirectorForModule(name);
-                MoveDirectoryContents(targetDir, backupDir);
-            }
-            Directory.CreateDirectory(targetDir);
-
-            zip.ExtractAll(targetDir);
-            zip.Dispose();
 
             Logger.Info(" Extract done" );
 

@@ -121,6 +121,9 @@ namespace BxServiceBroker.Tests
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Get, "api/test", null, "Database", "TESTDB", "Token", "tok7", "X-Device-Name", "LIC_A").StatusCode);
             JToken licence = Admin(HttpMethod.Get, "api/admin_accesstokens").Single(a => (string)a["Company"] == "TESTDB" && (string)a["LicenseModule"] == "LIC_A");
             Assert.Equal("tok7", (string)licence["ConnectionInfo"].Single()["AccessToken"]);
+
+            // With no credentials the caller is not authenticated
+            Assert.Equal("\"False\"", Send(HttpMethod.Get, "api/test/do/authenticated").Text());
         }
 
         [Fact]
@@ -258,6 +261,9 @@ namespace BxServiceBroker.Tests
         {
             using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 51299)))
             {
+                // A datagram that is no ping is passed over, and the next ping is still answered
+                byte[] noPing = Encoding.UTF8.GetBytes("null");
+                client.Send(noPing, noPing.Length, new IPEndPoint(IPAddress.Loopback, DiscoveryCommon.ServerUDPPorts[0]));
                 byte[] ping = Encoding.UTF8.GetBytes("{\"IPAddress\":\"127.0.0.1\",\"Port\":51299}");
                 client.Send(ping, ping.Length, new IPEndPoint(IPAddress.Loopback, DiscoveryCommon.ServerUDPPorts[0]));
                 client.Client.ReceiveTimeout = 10000;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
@@ -248,10 +249,13 @@ namespace BxServiceBroker.Tests
 
     public class MessagePiecesTests
     {
+        // "<a/>", or no content for a request to /empty
         private class FixedAnswer : HttpMessageHandler
         {
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
+                if (request.RequestUri.AbsolutePath == "/empty")
+                    return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NoContent));
                 return Task.FromResult(new HttpResponseMessage { Content = new StringContent("<a/>") });
             }
         }
@@ -268,6 +272,9 @@ namespace BxServiceBroker.Tests
                 HttpResponseMessage response = invoker.SendAsync(new HttpRequestMessage(HttpMethod.Get, "http://localhost/x"), CancellationToken.None).Result;
                 Assert.Equal("text/xml", response.Content.Headers.ContentType.MediaType);
                 Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?><a/>", response.Content.ReadAsStringAsync().Result);
+
+                HttpResponseMessage empty = invoker.SendAsync(new HttpRequestMessage(HttpMethod.Get, "http://localhost/empty"), CancellationToken.None).Result;
+                Assert.Equal(HttpStatusCode.NoContent, empty.StatusCode);
             }
         }
 

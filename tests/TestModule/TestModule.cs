@@ -41,6 +41,9 @@ namespace TestModule
         [Route("api/test/do/fail")]
         public string GetFail() { throw new InvalidOperationException("test failure"); }
 
+        [Route("api/test/do/authenticated")]
+        public string GetAuthenticated() { return Thread.CurrentPrincipal.Identity.IsAuthenticated.ToString(); }
+
         [Route("api/test/do/restart")]
         public string GetRestart() { throw new Exception("[RESTARTSERVER] test"); }
 
