@@ -71,8 +71,7 @@ namespace BxServiceBroker
 
         /// <summary>
         /// Both servers share this setup. The buffer and message size limits are raised to
-        /// Int32.MaxValue (2147483647 is the same value) so that large bodies are not rejected by
-        /// size, and one conventional route is mapped: api/orders and api/orders/5 both match, with
+        /// Int32.MaxValue so that large bodies are not rejected by size, and one conventional route is mapped: api/orders and api/orders/5 both match, with
         /// id optional.
         /// </summary>
         protected HttpSelfHostConfiguration CreateSelfHostConfig(Uri address)
@@ -80,7 +79,7 @@ namespace BxServiceBroker
             HttpSelfHostConfiguration config = new CustomHttpSelfHostConfiguration(address);
 
             config.MaxBufferSize = Int32.MaxValue;
-            config.MaxReceivedMessageSize = 2147483647;
+            config.MaxReceivedMessageSize = Int32.MaxValue;
 
             config.Routes.MapHttpRoute(
                 name: "DefaultApi",

@@ -160,7 +160,7 @@ namespace BxServiceBroker
                 return string.Format("{0:D2}.{1:D2}.{2:D5}.{3:D5}", v.Major, v.Minor, v.Build, v.Revision);
             else
                 {
-                DateTime builddate = (new DateTime(2000, 1, 1)).Add(new TimeSpan(24 * v.Build * 36000000000 + 2 * v.Revision * 10000000L));
+                DateTime builddate = (new DateTime(2000, 1, 1)).Add(new TimeSpan(24 * v.Build * TimeSpan.TicksPerHour + 2 * v.Revision * TimeSpan.TicksPerSecond));
                 if (v.Build == 0) return v.ToString(3);
                                                      else return string.Format("{0} ({1})", v.ToString(3), builddate.ToString("yyyy-MM-dd"));
             }
@@ -309,8 +309,8 @@ namespace BxServiceBroker
                     MethodInfo setPorts = t.GetMethod("SetPorts");
                     if (setPorts != null)
                     {
-                        int port = serviceEntry.GetParameterInt("PORT", 50231);
-                        int sslport = serviceEntry.GetParameterInt("SSLPORT", 50232);
+                        int port = serviceEntry.GetParameterInt(BrokerConfiguration.CONFENTRY_PORT, 50231);
+                        int sslport = serviceEntry.GetParameterInt(BrokerConfiguration.CONFENTRY_SSLPORT, 50232);
                         if (forcePort > 0)
                         {
                             port = forcePort;

@@ -316,7 +316,7 @@ namespace BxServiceBroker
                 try
                 {
                     if (task != null && task.Status != TaskStatus.Faulted && task.Result != null)
-                        task.Result.Headers.Add("X-ProcessingTime", ti.ElapsedMilliseconds.ToString());
+                        task.Result.Headers.Add(ServerClientCommonHTTP.HEADER_PROCESSINGTIME, ti.ElapsedMilliseconds.ToString());
                 }
                 catch { }
             }   //finally
@@ -340,8 +340,8 @@ namespace BxServiceBroker
                         Content = new StringContent(ae.Message),
                         ReasonPhrase = "Error"
                     };
-                    resp.Headers.Add("ExceptionMessage", Uri.EscapeDataString(ae.Message));
-                    resp.Headers.Add("StackTrace", Uri.EscapeDataString(ae.StackTrace));
+                    resp.Headers.Add(ServerClientCommonHTTP.HEADER_EXCEPTIONMESSAGE, Uri.EscapeDataString(ae.Message));
+                    resp.Headers.Add(ServerClientCommonHTTP.HEADER_STACKTRACE, Uri.EscapeDataString(ae.StackTrace));
                     return resp;
                 });
                 t.RunSynchronously();
