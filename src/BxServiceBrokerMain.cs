@@ -284,7 +284,7 @@ namespace BxServiceBroker
                                 c.IncludeXmlComments(path);
                             }
                         }
-                    }).EnableSwaggerUi(); ;
+                    }).EnableSwaggerUi();
 
                     Logger.Info("Starting listen...");
                     Console.WriteLine("server.OpenAsync().Wait()");
@@ -487,7 +487,7 @@ namespace BxServiceBroker
         {
             try
             {
-                string response = BxServiceLib.Base.RESTLib.HttpGet(uri.AbsoluteUri, false, null, null);
+                BxServiceLib.Base.RESTLib.HttpGet(uri.AbsoluteUri, false, null, null);
                 return true;
             }
             catch
@@ -503,8 +503,7 @@ namespace BxServiceBroker
 
         private void CurrentDomain_AssemblyLoad(object sender, AssemblyLoadEventArgs args)
         {
-            string msg;
-            msg = "Assembly loaded: " + GetAssemblyShortName(args.LoadedAssembly);
+            string msg = "Assembly loaded: " + GetAssemblyShortName(args.LoadedAssembly);
             // Falls back to the console while Logger is null.
             if (Logger != null) Logger.Info(msg);
             else Console.WriteLine("   - " + msg);
@@ -540,7 +539,6 @@ namespace BxServiceBroker
 
             // Candidates are compared with the version named in the request.
             Version requestedAssemblyVersion = new AssemblyName(args.Name).Version;
-            Assembly retval;
 
             string modpath = "";
 
@@ -592,8 +590,7 @@ namespace BxServiceBroker
             if (!File.Exists(modpath)) return null;
             // Loaded by path, so the assembly comes from the module directory rather than the
             // application base.
-            retval = Assembly.LoadFrom(modpath);
-            return retval;
+            return Assembly.LoadFrom(modpath);
         }
     }
 }

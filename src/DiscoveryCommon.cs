@@ -75,9 +75,7 @@ namespace BxServiceBroker
       var jsonTextWriter = new JsonTextWriter(textWriter);
       js.Serialize(jsonTextWriter, objectToSerialize);
 
-      var data = Encoding.UTF8.GetBytes(textWriter.ToString());
-
-      return data;
+      return Encoding.UTF8.GetBytes(textWriter.ToString());
     }
 
     public static T DeserializeObject<T>(byte[] data) where T : class
@@ -85,8 +83,7 @@ namespace BxServiceBroker
       var str = Encoding.UTF8.GetString(data);
       var js = new JsonSerializer();
       var jsonTextReader = new JsonTextReader(new StringReader(str));
-      var returnObject = js.Deserialize<T>(jsonTextReader);
-      return returnObject;
+      return js.Deserialize<T>(jsonTextReader);
     }
 
     public static IPAddress GetCurrentIPAddress()

@@ -107,9 +107,7 @@ namespace BxServiceBroker
         IPEndPoint e = s.EndPoint;
         var bytes = u.EndReceive(ar, ref e);
 
-        DiscoveryCommon.ServiceClientInfo receivedData = null;
-
-        receivedData = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceClientInfo>(bytes);
+        DiscoveryCommon.ServiceClientInfo receivedData = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceClientInfo>(bytes);
 
         System.Diagnostics.Debug.WriteLine("Discovery ping from: {0}:{1}", receivedData.IPAddress, receivedData.Port);
 

@@ -44,8 +44,7 @@ namespace BxServiceBroker
     {
       using (var writer = new StreamWriter(stream))
       {
-        var outputData = (string)value;
-        writer.Write(outputData);
+        writer.Write((string)value);
       }
       stream.Close();
     }

@@ -159,10 +159,10 @@ namespace BxServiceBroker
             else if (v.Major > 5)
                 return string.Format("{0:D2}.{1:D2}.{2:D5}.{3:D5}", v.Major, v.Minor, v.Build, v.Revision);
             else
-                {
-                DateTime builddate = (new DateTime(2000, 1, 1)).Add(new TimeSpan(24 * v.Build * TimeSpan.TicksPerHour + 2 * v.Revision * TimeSpan.TicksPerSecond));
+            {
+                DateTime builddate = new DateTime(2000, 1, 1).Add(new TimeSpan(24 * v.Build * TimeSpan.TicksPerHour + 2 * v.Revision * TimeSpan.TicksPerSecond));
                 if (v.Build == 0) return v.ToString(3);
-                                                     else return string.Format("{0} ({1})", v.ToString(3), builddate.ToString("yyyy-MM-dd"));
+                else return string.Format("{0} ({1})", v.ToString(3), builddate.ToString("yyyy-MM-dd"));
             }
         }
 
@@ -287,10 +287,9 @@ namespace BxServiceBroker
                 MethodInfo m = t.GetMethod("Initialize");
                 if (m != null)
                 {
-                    object result = null;
                     object classInstance = Activator.CreateInstance(t, null);
                     object[] args = new object[] { container, BxServiceLib.Configuration.DatabaseEntry.FromList(bxServiceConfigurationManager.GetDatabasesForService(serviceEntry.ID)) };
-                    result = m.Invoke(classInstance, args);
+                    m.Invoke(classInstance, args);
 
                     if (classInstance is IWebAPIModuleAccessChecker)
                     {
@@ -738,14 +737,12 @@ namespace BxServiceBroker
 
         public IList<RequestLogEntry> GetLogsReverseOrder(int limit)
         {
-            var al = myRequestLogger.RequestLog.Select(item => item.CloneWithoutDetails()).Reverse().Take(limit).ToList();
-            return al;
+            return myRequestLogger.RequestLog.Select(item => item.CloneWithoutDetails()).Reverse().Take(limit).ToList();
         }
 
         public List<RequestStatistics> GetPageStatitics()
         {
-            List<RequestStatistics> al = myRequestStatistics.Values.ToList();
-            return al;
+            return myRequestStatistics.Values.ToList();
         }
 
         public int UptimeSeconds { get { return (int)((DateTimeOffset.Now - myStartTime).TotalSeconds); } }
@@ -755,8 +752,7 @@ namespace BxServiceBroker
         public string InstallationNumber { get; set; }
         public RequestLogEntry GetLog(int id)
         {
-            var le = myRequestLogger.RequestLog.FirstOrDefault(x => x.ID == id);
-            return le;
+            return myRequestLogger.RequestLog.FirstOrDefault(x => x.ID == id);
         }
 
         public StatusInfo GetStatusInfo()
@@ -847,7 +843,7 @@ namespace BxServiceBroker
             bool result = false;
             try
             {
-                 BxServiceLib.Configuration.ParameterEntry pent = myServiceConfigurationManager.ServiceConfig.GlobalParameters.Find(new Predicate<BxServiceLib.Configuration.ParameterEntry>(i => i.Name == PARAM_ADMINPWD));
+                 BxServiceLib.Configuration.ParameterEntry pent = myServiceConfigurationManager.ServiceConfig.GlobalParameters.Find(i => i.Name == PARAM_ADMINPWD);
                  if (pent == null || (string.IsNullOrEmpty(pent.Value) && string.IsNullOrEmpty(userPwd)))
                  {
                      result = true;

@@ -211,7 +211,7 @@ namespace BxServiceBroker
                             if (pe.runningTasks.Count < myConcurrentTasks)
                             {
                                 pe.runningTasks.Add(ti.ID, ti.ID);
-                                ti.TaskState = Admin.Data.TaskState.Running;
+                                ti.TaskState = TaskState.Running;
                             }
                             else
                                 pe.queuedTasks.Enqueue(ti.ID);
@@ -275,7 +275,7 @@ namespace BxServiceBroker
                     ti.Exception = "Thread interrupted (by process kill)";
                     throw new Exception("Thread interrupted by process kill");
                 }
-                catch (ThreadAbortException tae)
+                catch (ThreadAbortException)
                 {
                     Logger.Warn("Thread aborted (by process kill), request: {0}", ti.RequestUri);
                     ti.Exception = "Thread aborted (by process kill)";
@@ -374,41 +374,29 @@ namespace BxServiceBroker
         public static string GetClientDeviceName(HttpRequestMessage request)
         {
             var header = request.Headers.FirstOrDefault(x => x.Key == ServerClientCommonHTTP.HEADER_DEVICENAME);
-            if (header.Key == null || header.Value == null) return null; else
-            {
-                var data = header.Value.FirstOrDefault();
-                return data;
-            }
+            if (header.Key == null || header.Value == null) return null;
+            return header.Value.FirstOrDefault();
         }
 
         public static string GetClientDeviceID(HttpRequestMessage request)
         {
             var header = request.Headers.FirstOrDefault(x => x.Key == ServerClientCommonHTTP.HEADER_DEVICEID);
-            if (header.Key == null || header.Value == null) return null; else
-            {
-                var data = header.Value.FirstOrDefault();
-                return data;
-            }
+            if (header.Key == null || header.Value == null) return null;
+            return header.Value.FirstOrDefault();
         }
 
         public static string GetClientProcessID(HttpRequestMessage request)
         {
             var header = request.Headers.FirstOrDefault(x => x.Key == ServerClientCommonHTTP.HEADER_PROCESSID);
-            if (header.Key == null || header.Value == null) return null; else
-            {
-                var data = header.Value.FirstOrDefault();
-                return data;
-            }
+            if (header.Key == null || header.Value == null) return null;
+            return header.Value.FirstOrDefault();
         }
 
         public static string GetClientProcessUser(HttpRequestMessage request)
         {
             var header = request.Headers.FirstOrDefault(x => x.Key == ServerClientCommonHTTP.HEADER_PROCESSUSER);
-            if (header.Key == null || header.Value == null) return null; else
-            {
-                var data = header.Value.FirstOrDefault();
-                return data;
-            }
+            if (header.Key == null || header.Value == null) return null;
+            return header.Value.FirstOrDefault();
         }
 
         public static string GetCompanyFromRequest(HttpRequestMessage request)

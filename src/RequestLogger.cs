@@ -54,19 +54,16 @@ namespace BxServiceBroker
         protected RequestLogEntry CreateRequestLogEntryFromRequest(HttpRequestMessage request, HttpResponseMessage response)
         {
             string responseData = response.Content == null ? null : response.Content.ReadAsStringAsync().Result;
-            string clientIP = MyApiControllerActionInvoker.GetClientIpAddress(request);
-            RequestLogEntry le = new RequestLogEntry()
+            return new RequestLogEntry()
             {
-                ClientAddress = clientIP,
+                ClientAddress = MyApiControllerActionInvoker.GetClientIpAddress(request),
                 ClientDeviceID = MyApiControllerActionInvoker.GetClientDeviceID(request),
-                RequestUri =
-                request.RequestUri.PathAndQuery,
+                RequestUri = request.RequestUri.PathAndQuery,
                 OutputData = responseData,
                 Exception = responseData,
                 Start = DateTimeOffset.Now,
-                End =   DateTimeOffset.Now,
+                End = DateTimeOffset.Now,
             };
-            return le;
         }
 
         protected RequestLogEntry CreateRequestLogEntryFromTaskInfo(ActionTaskInfo ti, DateTimeOffset now)

@@ -7,7 +7,6 @@ namespace BxServiceBroker
 {
   using System.Net.Http;
   using System.Web.Http.Dependencies;
-  using System.Collections.Generic;
 
 
   public class ScopeContainer: IDependencyScope

@@ -71,8 +71,7 @@ namespace BxServiceBroker.Broker
         public static ModulePackageInfo ReadPackageInfo( MemoryStream ms )
         {
             XmlSerializer serializer = new XmlSerializer(typeof(ModulePackageInfo));
-            ModulePackageInfo info = (ModulePackageInfo)serializer.Deserialize(ms);
-            return info;
+            return (ModulePackageInfo)serializer.Deserialize(ms);
         }
 
         private static NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
