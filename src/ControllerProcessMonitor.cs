@@ -221,15 +221,15 @@ namespace BxServiceBroker
             {
               try
               {
-                var getTimeMethod = myModuleManager.LastFeedbackType.GetMethod("SendFeedbackDataFromDatabaseAndDeleteRecords");
-                if (getTimeMethod != null)
+                var sendFeedbackMethod = myModuleManager.LastFeedbackType.GetMethod("SendFeedbackDataFromDatabaseAndDeleteRecords");
+                if (sendFeedbackMethod != null)
                 {
                   var parameters = new object[]
                     {
                       company
                     };
 
-                  var newNext = (DateTime)getTimeMethod.Invoke(myModuleManager.LastFeedbackClass, parameters);
+                  var newNext = (DateTime)sendFeedbackMethod.Invoke(myModuleManager.LastFeedbackClass, parameters);
                   myModuleManager.LastFeedbackActivation[company] = new Tuple<DateTime, BxTime>(DateTime.Now, myModuleManager.LastFeedbackActivation[company].Item2);
                 }
               }
@@ -285,11 +285,11 @@ namespace BxServiceBroker
 
     protected void CheckPools()
     {
-      foreach (var interfaceEntry in myModuleManager.Pools.Values)
+      foreach (var poolEntry in myModuleManager.Pools.Values)
       {
-        lock (interfaceEntry.waitLock)
+        lock (poolEntry.waitLock)
         {
-          Monitor.PulseAll(interfaceEntry.waitLock);
+          Monitor.PulseAll(poolEntry.waitLock);
         }
       }
     }

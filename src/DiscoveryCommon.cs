@@ -61,10 +61,10 @@ namespace BxServiceBroker
     {
       public IPEndPoint EndPoint;
       public UdpClient UdpClient;
-      public UdpState(IPEndPoint e2, UdpClient u2)
+      public UdpState(IPEndPoint endPoint, UdpClient udpClient)
       {
-        EndPoint = e2;
-        UdpClient = u2;
+        EndPoint = endPoint;
+        UdpClient = udpClient;
       }
     }
 

@@ -18,7 +18,7 @@ namespace BxServiceBroker
 
     public static List<string> GetLocalAddressesAndNames(int port, bool https)
     {
-      var myIPAddress = DiscoveryCommon.GetCurrentIPAddress();
+      var currentIPAddress = DiscoveryCommon.GetCurrentIPAddress();
       var currentHostname = Dns.GetHostEntry("LocalHost").HostName;
       var currentHostnameFQDN = GetLocalhostFQDN();
       string prefix = https ? "https://" : "http://";
@@ -27,15 +27,15 @@ namespace BxServiceBroker
       if (currentHostnameFQDN != currentHostname)
         addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentHostname, port.ToString()));
       addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentHostnameFQDN, port.ToString()));
-      addresses.Add(String.Format("{0}{1}:{2}/", prefix, myIPAddress.ToString(), port.ToString()));
+      addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentIPAddress.ToString(), port.ToString()));
 
       return addresses;
     }
 
     public DiscoveryServer(String servername, int port, bool https)
     {
-      var myIPAddress = DiscoveryCommon.GetCurrentIPAddress();
-      myEndpointAddress = myIPAddress.ToString();
+      var currentIPAddress = DiscoveryCommon.GetCurrentIPAddress();
+      myEndpointAddress = currentIPAddress.ToString();
       myServerName = servername;
       var currentHostname = Dns.GetHostEntry("LocalHost").HostName;
       var currentHostnameFQDN = GetLocalhostFQDN();
@@ -45,7 +45,7 @@ namespace BxServiceBroker
       if (currentHostnameFQDN != currentHostname) 
         addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentHostname, port.ToString()));
       addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentHostnameFQDN, port.ToString()));
-      addresses.Add(String.Format("{0}{1}:{2}/", prefix, myIPAddress.ToString(), port.ToString()));
+      addresses.Add(String.Format("{0}{1}:{2}/", prefix, currentIPAddress.ToString(), port.ToString()));
       myEndpointHostname = String.Join(" ", addresses.ToArray());
 
       myServices = "DUMMY1.0";
@@ -68,22 +68,22 @@ namespace BxServiceBroker
       catch (Exception)
       { }
      
-      var p = "localhost";
+      var fqdn = "localhost";
       try
       {
-        p = Dns.GetHostName();
+        fqdn = Dns.GetHostName();
         if (!string.IsNullOrEmpty(domainName))
         {
-          if (!p.ToLowerInvariant().EndsWith("." + domainName.ToLowerInvariant()))
+          if (!fqdn.ToLowerInvariant().EndsWith("." + domainName.ToLowerInvariant()))
           {
-            p = p + "." + domainName;
+            fqdn = fqdn + "." + domainName;
           }
         }
       }
       catch (Exception)
       { }
 
-      return p;
+      return fqdn;
     }
     private void ListenUDP()
     {

@@ -549,7 +549,7 @@ namespace BxServiceBroker
 
         public void InstallModule(ModuleInfo module)
         {
-            module.ModuleName = BxSBModuleInstaller.InstallModule2(module.InstallerPackageData);
+            module.ModuleName = BxSBModuleInstaller.InstallModule(module.InstallerPackageData);
 
             myModuleInfo.Add(new ModuleInfo() { ModuleName = module.ModuleName, RunStatus = "RESTARTNEEDED", Version = "?" });
         }

@@ -20,7 +20,7 @@ namespace BxServiceBroker.Broker
 
         protected const string PACKAGEINFOXML = "package.xml";
 
-        public static string GetBackupDirectorForModule(string moduleName)
+        public static string GetBackupDirectoryForModule(string moduleName)
         {
             var dir = Path.Combine(Util.GetCommonApplicationDataPath(USERDATASUBDIR, true), BACKUPMODULESSUBDIR);
             dir = Path.Combine(dir, moduleName + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
@@ -76,7 +76,7 @@ namespace BxServiceBroker.Broker
 
         private static NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
-        public static string InstallModule2(byte[] installerPackageData)
+        public static string InstallModule(byte[] installerPackageData)
         {
             string name = null;
             if (installerPackageData == null)
@@ -141,7 +141,7 @@ namespace BxServiceBroker.Broker
 
                 if (Directory.Exists(targetDir))
                 {                    
-                    string backupDir = BxSBModuleInstaller.GetBackupDirectorForModule(name);
+                    string backupDir = BxSBModuleInstaller.GetBackupDirectoryForModule(name);
                     MoveDirectoryContents(targetDir, backupDir);
                 }
                 Directory.CreateDirectory(targetDir);

@@ -308,7 +308,7 @@ namespace BxServiceBroker.Tests
 
         protected static string Refused(byte[] package)
         {
-            return Assert.ThrowsAny<Exception>(() => Broker.BxSBModuleInstaller.InstallModule2(package)).Message;
+            return Assert.ThrowsAny<Exception>(() => Broker.BxSBModuleInstaller.InstallModule(package)).Message;
         }
 
         // A module package zip
