@@ -71,8 +71,8 @@ namespace BxServiceBroker
 
         /// <summary>
         /// Both servers share this setup. The buffer and message size limits are raised to
-        /// Int32.MaxValue so that large bodies are not rejected by size, and one conventional route is mapped: api/orders and api/orders/5 both match, with
-        /// id optional.
+        /// Int32.MaxValue so that large bodies are not rejected by size, and one conventional
+        /// route is mapped: api/orders and api/orders/5 both match, with id optional.
         /// </summary>
         protected HttpSelfHostConfiguration CreateSelfHostConfig(Uri address)
         {
